@@ -163,7 +163,7 @@ namespace Modest.Executables.Prohver {
     private Pair<TypedValue[], string[]> performValueIteration( NSHAModel model, AnalysisParams parameters, string graphFile, IErrorHandler errors) {
       /// parse input graph from phaver and create MDP
       SparseNonDet phaverMDP = Phaver.PAParser.Instance().Parse(graphFile);
-      var res = new MdpIterator(phaverMDP, parameters.Precision);
+      var res = new MdpIterator(phaverMDP, parameters.Precision, false, false);
       Utils.Vector<double> val = res.Iterate();
       Utils.Vector<uint> inits = phaverMDP.GetInit();
 

@@ -91,6 +91,56 @@ namespace Modest.Executables.Prohver.Phaver
         }
 
         /// <summary>
+        /// Writes the PHAVer input: the constants, the automaton with every location reachable
+        /// from the initial one, the PHAVer options and the states that reach the property's goal.
+        /// </summary>
+        public string ToPhaver()
+        {
+            LocateTimeConstant(propertyToWrite.Expression);
+            SetGlobalTimeMeasurements();
+
+            // Open constants have no value and are not written.
+            foreach (ConstantSymbol c in globalConstants)
+            {
+                if (c.Value != null)
+                {
+                    WriteConstant(c);
+                }
+            }
+
+            sb.AppendLine();
+            sb.Append("automaton ").AppendLine(automaton.Name);
+            sb.Append("state_var: ");
+            foreach (VariableSymbol v in globalVariables)
+            {
+                sb.Append(GetLabeling(v)).Append(", ");
+            }
+            sb.Append(VariableSymbol.GlobalTime.Name).AppendLine(";");
+            sb.Append("synclabs: ");
+            sb.Append(String.Join(", ", automaton.Locations.SelectMany(l => l.Edges).Select(e => e.Label.ToString()).Distinct()));
+            sb.AppendLine(";");
+
+            // Writing a location queues the targets of its edges that are not written yet.
+            toVisit.Enqueue(automaton.InitialLocation);
+            while (toVisit.Count > 0)
+            {
+                WriteLocation(toVisit.Dequeue());
+            }
+
+            WriteInitialState();
+            sb.AppendLine("end");
+            sb.AppendLine();
+            sb.Append("PARTITION_CHECK_TIME_RELEVANCE_DURING = ").Append(noPartitionCheckRelevanceDuring ? "false" : "true").AppendLine(";");
+            sb.Append("CHEAP_CONTAIN_RETURN_OTHERS = ").Append(noCheapContainReturnOthers ? "false" : "true").AppendLine(";");
+
+            var goal = ((ReachabilityQuery)propertyToWrite.Expression).Goal;
+            sb.Append("forbidden = ").Append(automaton.Name).Append(".{$ & ");
+            WriteExpression(ReplaceTimeBoundValue(new BooleanNotRemover().DoRemove(goal)));
+            sb.AppendLine("};");
+            return sb.ToString();
+        }
+
+        /// <summary>
         /// Sets all variables and constants that are used to measure the global clock.
         /// </summary>
         private void SetGlobalTimeMeasurements()

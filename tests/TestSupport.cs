@@ -1,0 +1,80 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using Modest.Automaton;
+using Modest.Modularity;
+
+namespace Prohver.Tests {
+  /// <summary>Runs prohver as a user does, installed in a folder of its own whose settings name the PHAVer port.</summary>
+  static class TestSupport {
+    private static readonly string[] programFiles = {
+      "prohver.dll", "prohver.deps.json", "prohver.runtimeconfig.json", "Modest.dll", "Modest.Automaton.dll",
+      "Modest.Language.dll", "MathNet.Numerics.dll", "System.ComponentModel.Composition.dll" };
+
+    public static string Folder(params string[] namesAndTexts) {
+      string folder = Path.Combine(Path.GetTempPath(), "prohver-test-" + Guid.NewGuid().ToString("N"));
+      Directory.CreateDirectory(folder);
+      for (int i = 0; i + 1 < namesAndTexts.Length; i += 2) File.WriteAllText(Path.Combine(folder, namesAndTexts[i]), namesAndTexts[i + 1]);
+      return folder;
+    }
+
+    /// <summary>Runs the program in the work folder; gives standard output and standard error.</summary>
+    public static Tuple<string, string> Run(string workFolder, int port, string input, params string[] args) {
+      string install = Folder();
+      foreach (string file in programFiles) File.Copy(Path.Combine(AppContext.BaseDirectory, file), Path.Combine(install, file));
+      File.WriteAllText(Path.Combine(install, "prohver.config"), "PHAVer.server = 127.0.0.1\nPHAVer.port = " + port + "\n");
+      var info = new ProcessStartInfo("dotnet") { WorkingDirectory = workFolder, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+      info.ArgumentList.Add(Path.Combine(install, "prohver.dll"));
+      foreach (string arg in args) info.ArgumentList.Add(arg);
+      using (Process process = Process.Start(info)) {
+        Task<string> output = process.StandardOutput.ReadToEndAsync(), error = process.StandardError.ReadToEndAsync();
+        process.StandardInput.Write(input ?? "");
+        process.StandardInput.Close();
+        process.WaitForExit();
+        return Tuple.Create(output.Result, error.Result);
+      }
+    }
+
+    /// <summary>A loopback port where nothing listens.</summary>
+    public static int FreePort() {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+      listener.Stop();
+      return port;
+    }
+
+    private static readonly Lazy<bool> plugins = new Lazy<bool>(() => {
+      Components.Instance.LoadPlugin("Modest.Language.dll");
+      Components.Instance.LoadPlugin("Modest.Automaton.dll");
+      return true;
+    });
+
+    /// <summary>Reads a .modest text with the program's input toolchain, as prohver loads it.</summary>
+    public static NSHAModel Load(string text, ErrorList errors = null) {
+      bool loaded = plugins.Value;
+      var toolchain = (IInputToolchain)Components.Instance.GetRequired(new Guid("B6E0A8F4-2C7D-4E5B-9A13-6F8D2C4B7E90"));
+      var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
+      return (NSHAModel)toolchain.Load(null, new Stream[] { stream }, new[] { "m.modest" }, new OperationState(CancellationToken.None, 500), errors ?? new ErrorList());
+    }
+  }
+
+  /// <summary>Keeps the errors it is given.</summary>
+  sealed class ErrorList : List<Error>, IErrorHandler {
+    public LocationErrorHandler GetLocationErrorHandler(ILocation location, Guid component) {
+      return (title, message, severity) => Add(new Error(title, message, severity, location, component));
+    }
+
+    public ComponentErrorHandler GetComponentErrorHandler(Guid component) {
+      return (title, message, severity, location) => Add(new Error(title, message, severity, location, component));
+    }
+
+    public string Text { get { return string.Join("\n", this.Select(e => e.Location + ": " + e.Message)); } }
+  }
+}
