@@ -53,8 +53,18 @@ namespace Prohver.Tests {
     private static readonly Lazy<bool> plugins = new Lazy<bool>(() => {
       Components.Instance.LoadPlugin("Modest.Language.dll");
       Components.Instance.LoadPlugin("Modest.Automaton.dll");
+      Components.Instance.LoadPlugin(typeof(Modest.Executables.Prohver.PhaverAnalysisEngine).Assembly);
       return true;
     });
+
+    /// <summary>Runs one transformation component on the model, with the settings given by name.</summary>
+    public static NSHAModel[] Transform(NSHAModel model, Guid transformation, ErrorList errors, params object[] namesAndValues) {
+      bool loaded = plugins.Value;
+      var graph = new TransformationGraph(transformation);
+      var parameters = graph.GetDefaultParameters();
+      for (int i = 0; i + 1 < namesAndValues.Length; i += 2) parameters(transformation).SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
+      return graph.Execute(model, parameters, new OperationState(CancellationToken.None, 500), errors)?.Cast<NSHAModel>().ToArray();
+    }
 
     /// <summary>Reads a .modest text with the program's input toolchain, as prohver loads it.</summary>
     public static NSHAModel Load(string text, ErrorList errors = null) {
