@@ -515,8 +515,8 @@ namespace Modest.Executables.Prohver.Phaver
                     WriteExpression(der, false);
                     astr = " & ";
                 }
-                // The flow lists every non-constant variable; clocks get rate 0 and discrete
-                // variables rate 1 as written, and other tags get no right-hand side.
+                // The flow lists every non-constant variable: clocks advance at rate 1 and
+                // discrete variables keep their value (rate 0).
                 foreach (VariableSymbol v in globalVariables)
                 {
                     if (v.Tag != VariableSymbolTag.Constant)
@@ -525,11 +525,11 @@ namespace Modest.Executables.Prohver.Phaver
                         sb.Append(GetLabeling(v)).Append(derivativeSymbol).Append("==");
                         if (v.Tag == VariableSymbolTag.Clock)
                         {
-                            sb.Append("0");
+                            sb.Append("1");
                         }
                         else if (v.Tag == VariableSymbolTag.Discrete)
                         {
-                            sb.Append("1");
+                            sb.Append("0");
                         }
                         astr = " & ";
                     }
