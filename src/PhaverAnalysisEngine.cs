@@ -230,8 +230,9 @@ namespace Modest.Executables.Prohver {
         
         // Blocks until the server sends something. Each pass waits one second.
         while (!stream.DataAvailable){
-          //if the connection is terminated whith an syntax error during phaver execution we have to exit
-          if (client.Available == 0 && client.Client.Poll(1000,SelectMode.SelectRead)) {
+          //if the connection is terminated whith an syntax error during phaver execution we have to exit;
+          //Poll also answers true when the answer arrives while it waits, so Available is read after it
+          if (client.Client.Poll(1000,SelectMode.SelectRead) && client.Available == 0) {
               errors.Add(new Error("", "The solver reported a syntax error. Please check your input document.", Severity.Error, model.AutomataNetwork.Location, id));
               return false;
           }

@@ -50,6 +50,14 @@ namespace Prohver.Tests {
       return port;
     }
 
+    /// <summary>Starts the PHAVer stand-in on a loopback port of its own and gives that port.</summary>
+    public static int StartServer() {
+      var listener = new TcpListener(IPAddress.Loopback, 0);
+      listener.Start();
+      new Thread(() => Phaver.PhaverServer.Serve(listener)) { IsBackground = true }.Start();
+      return ((IPEndPoint)listener.LocalEndpoint).Port;
+    }
+
     private static readonly Lazy<bool> plugins = new Lazy<bool>(() => {
       Components.Instance.LoadPlugin("Modest.Language.dll");
       Components.Instance.LoadPlugin("Modest.Automaton.dll");
