@@ -81,14 +81,12 @@ namespace Modest.Modularity {
       Message = message;
       Severity = severity;
       Location = location;
-      Component = component;
     }
 
     public string Title { get; }
     public string Message { get; }
     public Severity Severity { get; }
     public ILocation Location { get; }
-    public Guid Component { get; }
   }
 
   public delegate void ComponentErrorHandler(string title, string message, Severity severity, ILocation location);
@@ -182,17 +180,12 @@ namespace Modest.Modularity {
   }
 
   public interface IAnalysisResults {
-    string Document { get; }
     IDataSet Results { get; }
   }
 
   public sealed class AnalysisResults : IAnalysisResults {
-    public AnalysisResults(string document, IDataSet results) {
-      Document = document;
-      Results = results;
-    }
+    public AnalysisResults(string document, IDataSet results) { Results = results; }
 
-    public string Document { get; }
     public IDataSet Results { get; }
   }
 
