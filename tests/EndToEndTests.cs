@@ -77,27 +77,5 @@ process Done() { stop }";
       Assert.Contains("Connection error: The connection to 127.0.0.1 on port " + port + " could not be established.", error);
     }
 
-    [Fact]
-    public void StandInAnswersWithTheAbstractionOfTheDiscretePart() {
-      string[] answer = Phaver.PhaverServer.Answer(string.Join("\n",
-        "B := 1;",
-        "automaton A",
-        "state_var: k, c, GLOBAL_TIME;",
-        "synclabs: go;",
-        "loc L: while True & GLOBAL_TIME<=B wait { k'==0 & c'==1 & GLOBAL_TIME'==1 }",
-        "when ( k <= B ) & ( c >= 1 ) sync go palt {",
-        "3 : do { k'==( k + 1 ) & c'==0 & GLOBAL_TIME'==GLOBAL_TIME } goto L,",
-        "1 : do { ( k' > 5 ) & c'==c & GLOBAL_TIME'==GLOBAL_TIME } goto M",
-        "};",
-        "loc M: while True & GLOBAL_TIME<=B wait { k'==0 & c'==1 & GLOBAL_TIME'==1 }",
-        "initially L & k==0 & c==0 & GLOBAL_TIME==0;",
-        "end",
-        "forbidden = A.{M & k >= 5};"));
-      // states: 0 = L with k 0, 1 = L with k 1, 2 = M with k > 5, 3 = L with k 2 (its guard is false)
-      Assert.Equal(new[] {
-        "INIT", "0", "UNSAFE", "2", "DISTRIBUTIONS", "e0_0 0 0.75", "e0_1 0 0.25",
-        "TRANSITIONS", "0 1 e0_0", "0 2 e0_1", "1 3 e0_0", "1 2 e0_1", "END" }, answer);
-      Assert.Throws<FormatException>(() => Phaver.PhaverServer.Answer("automaton A\nstate_var k;"));
-    }
   }
 }

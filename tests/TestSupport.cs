@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
-using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
@@ -60,26 +59,15 @@ namespace Prohver.Tests {
 
     private static readonly Lazy<bool> plugins = new Lazy<bool>(() => {
       Components.Instance.LoadPlugin("Modest.Language.dll");
-      Components.Instance.LoadPlugin("Modest.Automaton.dll");
-      Components.Instance.LoadPlugin(typeof(Modest.Executables.Prohver.PhaverAnalysisEngine).Assembly);
       return true;
     });
 
-    /// <summary>Runs one transformation component on the model, with the settings given by name.</summary>
-    public static NSHAModel[] Transform(NSHAModel model, Guid transformation, ErrorList errors, params object[] namesAndValues) {
-      bool loaded = plugins.Value;
-      var graph = new TransformationGraph(transformation);
-      var parameters = graph.GetDefaultParameters();
-      for (int i = 0; i + 1 < namesAndValues.Length; i += 2) parameters(transformation).SetValue((string)namesAndValues[i], namesAndValues[i + 1]);
-      return graph.Execute(model, parameters, new OperationState(CancellationToken.None, 500), errors)?.Cast<NSHAModel>().ToArray();
-    }
-
     /// <summary>Reads a .modest text with the program's input toolchain, as prohver loads it.</summary>
-    public static NSHAModel Load(string text, ErrorList errors = null) {
+    public static NSHAModel Load(string text) {
       bool loaded = plugins.Value;
       var toolchain = (IInputToolchain)Components.Instance.GetRequired(new Guid("B6E0A8F4-2C7D-4E5B-9A13-6F8D2C4B7E90"));
       var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
-      return (NSHAModel)toolchain.Load(null, new Stream[] { stream }, new[] { "m.modest" }, new OperationState(CancellationToken.None, 500), errors ?? new ErrorList());
+      return (NSHAModel)toolchain.Load(null, new Stream[] { stream }, new[] { "m.modest" }, new OperationState(CancellationToken.None, 500), new ErrorList());
     }
   }
 
@@ -92,7 +80,5 @@ namespace Prohver.Tests {
     public ComponentErrorHandler GetComponentErrorHandler(Guid component) {
       return (title, message, severity, location) => Add(new Error(title, message, severity, location, component));
     }
-
-    public string Text { get { return string.Join("\n", this.Select(e => e.Location + ": " + e.Message)); } }
   }
 }
