@@ -1,5 +1,4 @@
 using System;
-using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -7,6 +6,7 @@ using System.Net.Sockets;
 using System.Threading;
 using System.Threading.Tasks;
 using Modest.Automaton;
+using Modest.CommandLine;
 using Modest.Modularity;
 
 namespace Prohver.Tests {
@@ -67,18 +67,7 @@ namespace Prohver.Tests {
       bool loaded = plugins.Value;
       var toolchain = (IInputToolchain)Components.Instance.GetRequired(new Guid("B6E0A8F4-2C7D-4E5B-9A13-6F8D2C4B7E90"));
       var stream = new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text));
-      return (NSHAModel)toolchain.Load(null, new Stream[] { stream }, new[] { "m.modest" }, new OperationState(CancellationToken.None, 500), new ErrorList());
-    }
-  }
-
-  /// <summary>Keeps the errors it is given.</summary>
-  sealed class ErrorList : List<Error>, IErrorHandler {
-    public LocationErrorHandler GetLocationErrorHandler(ILocation location, Guid component) {
-      return (title, message, severity) => Add(new Error(title, message, severity, location, component));
-    }
-
-    public ComponentErrorHandler GetComponentErrorHandler(Guid component) {
-      return (title, message, severity, location) => Add(new Error(title, message, severity, location, component));
+      return (NSHAModel)toolchain.Load(null, new Stream[] { stream }, new[] { "m.modest" }, new OperationState(CancellationToken.None, 500), ConsoleOutputHandler.Instance);
     }
   }
 }
