@@ -257,11 +257,9 @@ namespace Modest.Language {
         var assignments = new List<Assignment>();
         if (Accept("{=")) {
           do {
-            Token name = ExpectName();
-            object symbol;
-            if (!symbols.TryGetValue(name.Text, out symbol) || !(symbol is VariableSymbol)) throw new ParseException("Unknown variable \"" + name.Text + "\".", name.Location);
+            VariableReference variable = ParseVariable();
             Expect("=");
-            assignments.Add(new Assignment(new VariableReference((VariableSymbol)symbol, name.Location), ParseAssignedValue()));
+            assignments.Add(new Assignment(variable, ParseAssignedValue()));
           } while (Accept(","));
           Expect("=}");
         }
@@ -272,6 +270,13 @@ namespace Modest.Language {
         Expect("(");
         Expect(")");
         return Tuple.Create(assignments.ToArray(), target);
+      }
+
+      private VariableReference ParseVariable() {
+        Token name = ExpectName();
+        object symbol;
+        if (!symbols.TryGetValue(name.Text, out symbol) || !(symbol is VariableSymbol)) throw new ParseException("Unknown variable \"" + name.Text + "\".", name.Location);
+        return new VariableReference((VariableSymbol)symbol, name.Location);
       }
 
       private Expression ParseAssignedValue() {
@@ -363,11 +368,9 @@ namespace Modest.Language {
         if (name.Text == "der") {
           if (!inInvariant) throw new ParseException("der() is allowed in invariants only.", name.Location);
           Expect("(");
-          Token variableName = ExpectName();
-          object variable;
-          if (!symbols.TryGetValue(variableName.Text, out variable) || !(variable is VariableSymbol)) throw new ParseException("Unknown variable \"" + variableName.Text + "\".", variableName.Location);
+          VariableReference variable = ParseVariable();
           Expect(")");
-          return new Derivative(new VariableReference((VariableSymbol)variable, variableName.Location), name.Location);
+          return new Derivative(variable, name.Location);
         }
         object symbol;
         if (!symbols.TryGetValue(name.Text, out symbol)) throw new ParseException("Unknown name \"" + name.Text + "\".", name.Location);

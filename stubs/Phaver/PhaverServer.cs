@@ -251,7 +251,7 @@ namespace Phaver {
         this.model = model;
         // discrete: a variable whose flow is v'==0 in every location
         discrete = model.Variables.Where(v => model.Locations.Values.All(l => Atoms(l.Flow).Any(a =>
-          a.Op == "==" && a.Left.Op == "name" && a.Left.Primed && a.Left.Name == v && Value(a.Right, null).IsPoint && Value(a.Right, null).Lo == 0))).ToList();
+          a.Op == "==" && a.Left.Op == "name" && a.Left.Primed && a.Left.Name == v && Value(a.Right, null) is { IsPoint: true, Lo: 0 }))).ToList();
       }
 
       private static IEnumerable<Node> Atoms(Node node) {
