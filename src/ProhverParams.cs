@@ -512,9 +512,11 @@ namespace Modest.Executables.Prohver
                     // and is matched against the SolverType enum names.
                     if (!Enum.GetNames(typeof(SolverType)).Contains<string>(solver.ToUpper()))
                     {
-                        // A known solver name never clears a previous error here. Only an empty
-                        // value resets the entry to null.
                         this["Solver"] = "Unknown Solver Type \"" + solver + "\".";
+                    }
+                    else
+                    {
+                        this["Solver"] = null;
                     }
                 }
                 else
@@ -529,6 +531,7 @@ namespace Modest.Executables.Prohver
                     // The unreadable-file check runs after the not-found check and can overwrite
                     // its message. For a missing file, the later message wins if CanReadFile also
                     // fails.
+                    this["SolverPath"] = null;
                     if (!File.Exists(solverPath))
                     {
                         this["SolverPath"] = "File \"" + solverPath + "\" not found.";
@@ -546,11 +549,21 @@ namespace Modest.Executables.Prohver
             }
             else if (propertyName == "TranslationOnly")
             {
-                // Each of the three modes checks only its own pairings when it changes. An error
-                // recorded on one mode is not cleared when a different mode is turned off.
+                // Each of the three modes checks its own pairings when it changes. Without a
+                // conflict it clears its entry, and those of the other two unless they still
+                // conflict with each other.
                 if ((translationOnly && solverOnly) || (translationOnly && valueIterationOnly))
                 {
                     this["TranslationOnly"] = "Cannot have several actionOnly commands (-T, -S, -I).";
+                }
+                else
+                {
+                    this["TranslationOnly"] = null;
+                    if (!(solverOnly && valueIterationOnly))
+                    {
+                        this["SolverOnly"] = null;
+                        this["ValueIterationOnly"] = null;
+                    }
                 }
             }
             else if (propertyName == "SolverOnly")
@@ -559,12 +572,30 @@ namespace Modest.Executables.Prohver
                 {
                     this["SolverOnly"] = "Cannot have several actionOnly commands (-T, -S, -I).";
                 }
+                else
+                {
+                    this["SolverOnly"] = null;
+                    if (!(translationOnly && valueIterationOnly))
+                    {
+                        this["TranslationOnly"] = null;
+                        this["ValueIterationOnly"] = null;
+                    }
+                }
             }
             else if (propertyName == "ValueIterationOnly")
             {
                 if ((translationOnly && valueIterationOnly) || (solverOnly && valueIterationOnly))
                 {
                     this["ValueIterationOnly"] = "Cannot have several actionOnly commands (-T, -S, -I).";
+                }
+                else
+                {
+                    this["ValueIterationOnly"] = null;
+                    if (!(translationOnly && solverOnly))
+                    {
+                        this["TranslationOnly"] = null;
+                        this["SolverOnly"] = null;
+                    }
                 }
             }
             else if (propertyName == "OutputFile")

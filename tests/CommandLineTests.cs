@@ -35,6 +35,9 @@ namespace Prohver.Tests {
       Assert.Contains("Unknown Solver Type \"foo\".", TestSupport.Run(folder, port, null, "-s", "foo", "x.modest").Item2);
       Assert.Contains("Missing value for option \"-p\".", TestSupport.Run(folder, port, null, "x.modest", "-p").Item2);
       Assert.Contains("Invalid value \"many\" for option \"--weight-precision\".", TestSupport.Run(folder, port, null, "-W", "many").Item2);
+      // a later valid value replaces the error of an earlier one
+      Assert.DoesNotContain("Unknown Solver Type", TestSupport.Run(folder, port, null, "x.modest", "-s", "foo", "-s", "phaver").Item2);
+      Assert.DoesNotContain("Cannot read file", TestSupport.Run(folder, port, null, "x.modest", "--solver", "phaver", "nope", "--solver", "phaver", "x.modest").Item2);
     }
 
     [Fact]
