@@ -199,11 +199,16 @@ namespace Modest.Executables.Prohver
 					}
 
 					// A choice whose value lies within 1e-4 of the state's result is optimal. The
-					// fixed tolerance is independent of precision.
+					// fixed tolerance is independent of precision. A state whose default choice is
+					// not optimal takes its first optimal one.
 					if (Math.Abs(tmp - result.GetElement(state)) < 0.0001)
 					{
 						// Found a scheduler
 						stateHasScheduler.SetBit(choice, true);
+						if (!stateHasScheduler.IsSet(scheduler.GetElement(state)))
+						{
+							scheduler.SetElement(state, choice);
+						}
 					}
 				}
 			}

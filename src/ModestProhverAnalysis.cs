@@ -450,6 +450,12 @@ namespace Modest.Executables.Prohver
 				}
 
 			}
+			File.Delete(inputPhaverFile);
+			File.Delete(inputFoxglynnFile);
+			if (string.IsNullOrEmpty(outputFile) && string.IsNullOrEmpty(inputFile))
+			{
+				File.Delete(tmpFile);
+			}
 			if (analysisResults.Count == 0)
 			{
 				return null;

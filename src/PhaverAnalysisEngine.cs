@@ -87,7 +87,7 @@ namespace Modest.Executables.Prohver {
           // Splits this experiment's progress 2/5/93 among transformation, transfer and value
           // iteration. Only steps 0 and 2 get a status here.
           var steps = analysisCharts[i].Bind(2, 5, 93);
-          // Both temporary files are created fresh for each property and are not deleted here.
+          // Both temporary files are created fresh for each property and deleted after it.
           string inFile = Path.GetTempFileName();
           string outFile = Path.GetTempFileName();
           try {
@@ -131,9 +131,14 @@ namespace Modest.Executables.Prohver {
                 return null;
             }
           }
-          catch (Exception) {
-            // this currently catches all errors that are thrown...
+          catch (Exception e) {
+            // this catches all errors that are thrown and reports them
+            errorHandler(string.Empty, e.Message, Severity.Error, docLocAsLocation);
             return null;
+          }
+          finally {
+            File.Delete(inFile);
+            File.Delete(outFile);
           }
         } // iteration of model.Properties
 
@@ -192,6 +197,8 @@ namespace Modest.Executables.Prohver {
       errors.Add(new Error("", String.Format("Connecting to {0}:{1}...", server, port), Severity.Info, model.AutomataNetwork.Location, id));
       NetworkStream stream;
       TcpClient client;
+      StreamReader sr = null, reader = null;
+      StreamWriter writer = null;
 
       try {
         client = new TcpClient(server,port);
@@ -204,7 +211,7 @@ namespace Modest.Executables.Prohver {
       
       try {
         // read and send input file to phaver
-        StreamReader sr = new StreamReader(inFile, Encoding.UTF8);
+        sr = new StreamReader(inFile, Encoding.UTF8);
         // Lines are rejoined with CRLF regardless of the file's own line endings. The count is the
         // number of lines read. Example: three lines give "3\r\n" followed by three
         // CRLF-terminated lines.
@@ -234,13 +241,14 @@ namespace Modest.Executables.Prohver {
           //Poll also answers true when the answer arrives while it waits, so Available is read after it
           if (client.Client.Poll(1000,SelectMode.SelectRead) && client.Available == 0) {
               errors.Add(new Error("", "The solver reported a syntax error. Please check your input document.", Severity.Error, model.AutomataNetwork.Location, id));
+              client.Close();
               return false;
           }
           //we wait 1 sek, because phaver needs some time to parse the input
           Thread.Sleep(1000);
         }
-        StreamReader reader = new StreamReader(stream, Encoding.UTF8);
-        StreamWriter writer = new StreamWriter(outFile, false, Encoding.UTF8);
+        reader = new StreamReader(stream, Encoding.UTF8);
+        writer = new StreamWriter(outFile, false, Encoding.UTF8);
         // the first line holds the number of lines that follow
         int numberFiles = int.Parse(reader.ReadLine());
         String currentLine = "";
@@ -259,7 +267,9 @@ namespace Modest.Executables.Prohver {
         client.Close();
       }
       catch {
-        // The output file and reader are left unclosed on this path.
+        if (writer != null) writer.Close();
+        if (reader != null) reader.Close();
+        if (sr != null) sr.Close();
         client.Close();
         errors.Add(new Error("Unexpected error:", "The server unexpectedly terminated the connection!", Severity.Error, model.AutomataNetwork.Location, id));
         return false;

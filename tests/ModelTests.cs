@@ -43,6 +43,9 @@ process Done() { stop }";
       // a model without properties loads and is then refused by the engine
       string error = TestSupport.Run(folder, port, "int k = 0;\nprocess Main() { stop }", "-Z", "modest").Item2;
       Assert.Contains("There are no compatible properties to evaluate.", error);
+      // a failure while a property is analysed is reported
+      error = TestSupport.Run(folder, port, "bool goal = false;\nproperty P = Pmax(<> goal);\nprocess Main() { stop }", "-Z", "modest").Item2;
+      Assert.Contains("error: Index was outside the bounds of the array.", error);
     }
   }
 }

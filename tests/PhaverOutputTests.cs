@@ -48,6 +48,10 @@ process Unused() { stop }";
         "PARTITION_CHECK_TIME_RELEVANCE_DURING = true;",
         "CHEAP_CONTAIN_RETURN_OTHERS = true;",
         "forbidden = Main.{$ & ( k == 2 )};" }, lines);
+      // a goal may compare the global clock with a number
+      NSHAModel clocked = TestSupport.Load(ModelText.Replace("clock c;", "clock c, GLOBAL_TIME;").Replace("k == 2)", "k == 2 && GLOBAL_TIME <= 3)"));
+      Property property = clocked.Properties[0];
+      Assert.Contains("TIME_BOUND := 4;", clocked.ToPhaver(5, false, false, property, ((ReachabilityQuery)property.Expression).Bounds[0]));
     }
 
     [Fact]

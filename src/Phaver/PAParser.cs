@@ -83,17 +83,24 @@ namespace Modest.Executables.Prohver.Phaver
             /// <returns>Returns created sparse_nondet</returns>
             public SparseNonDet Parse(String filename)
             {
-                // The reader opened here is left open after parsing.
+                // The reader opened here is closed once the sections are read or one fails.
                 Initializations(filename);
 
-                // Every section reader expects the section header in line and leaves line on the
-                // first line it did not consume, so the order of these calls must match the file.
-                string line = reader.ReadLine();
+                try
+                {
+                    // Every section reader expects the section header in line and leaves line on the
+                    // first line it did not consume, so the order of these calls must match the file.
+                    string line = reader.ReadLine();
 
-                ReadInitStates(ref line);
-                ReadUnsafeStates(ref line);
-                ReadDistributions(ref line);
-                ReadTransitions(ref line);
+                    ReadInitStates(ref line);
+                    ReadUnsafeStates(ref line);
+                    ReadDistributions(ref line);
+                    ReadTransitions(ref line);
+                }
+                finally
+                {
+                    reader.Close();
+                }
 
 
                 // gets filled in the parsing steps
@@ -344,9 +351,8 @@ namespace Modest.Executables.Prohver.Phaver
             private void PrepareTransitionMemory()
             {
                 uint prev = 0;                  // To guarantee for expansion for states without transitions
-                // Starts at 1 for state 0; increases by one for each state that is closed or
-                // filled.
-                uint currPos = 1;               // to calculate the required rows
+                // Increases by one for each state that is closed or filled.
+                uint currPos = 0;               // to calculate the required rows
                 numStates = 1;
                 PrepareDistributionSlots();
 

@@ -952,14 +952,14 @@ namespace Modest.Executables.Prohver.Phaver
                 var binaryOp = propertyExpression as BinaryOperator;
 
                 // Locate hard: <=, <,...
-                if (binaryOp.Left is VariableReference && (binaryOp.Left as VariableReference).Variable.Name.Equals(VariableSymbol.GlobalTime.Name, StringComparison.CurrentCultureIgnoreCase))
+                if (binaryOp.Left is VariableReference && binaryOp.Right is ConstantReference && (binaryOp.Left as VariableReference).Variable.Name.Equals(VariableSymbol.GlobalTime.Name, StringComparison.CurrentCultureIgnoreCase))
                 {
                     // Only the name of the constant compared with the global clock is recorded;
-                    // the method always returns null, and the right side must be a constant
-                    // reference or the cast gives null and the access throws.
+                    // the method always returns null. A comparison with anything other than a
+                    // constant is searched like any other operator.
                     this.timeBoundSymbol = ((binaryOp.Right as ConstantReference).Constant).Name;
                 }
-                else if (binaryOp.Right is VariableReference && (binaryOp.Right as VariableReference).Variable.Name.Equals(VariableSymbol.GlobalTime.Name, StringComparison.CurrentCultureIgnoreCase))
+                else if (binaryOp.Right is VariableReference && binaryOp.Left is ConstantReference && (binaryOp.Right as VariableReference).Variable.Name.Equals(VariableSymbol.GlobalTime.Name, StringComparison.CurrentCultureIgnoreCase))
                 {
                     this.timeBoundSymbol = ((binaryOp.Left as ConstantReference).Constant).Name;
                 }
