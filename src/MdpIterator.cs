@@ -11,7 +11,7 @@ namespace Modest.Executables.Prohver
 	public class MdpIterator
 	{
 		private SparseNonDet sparse;
-		private bool minProp;
+		private bool minProb;
 		private double precision;
 		/// <summary>
 		/// These two buffers are swapped after every sweep. unifProbs holds the current estimate
@@ -28,7 +28,7 @@ namespace Modest.Executables.Prohver
 		{
 			this.sparse = sparse;
 			this.precision = precision;
-			this.minProp = minProb;
+			this.minProb = minProb;
 			this.relativeCriteria = relativeCriteria;
 			unifProbs = new Vector<double>();
 			unifProbsPrime = new Vector<double>();
@@ -71,11 +71,8 @@ namespace Modest.Executables.Prohver
 				unifProbsPrime.SetElement(i, 0.0);
 			}
 
-			uint i2 = 0;
-
 			while (!IsUnboundedPreciseEnough())
 			{
-				i2++;
 				MatrixVectorMultiply();
 				unifProbs.Swap(ref unifProbsPrime);
 			}
@@ -121,7 +118,7 @@ namespace Modest.Executables.Prohver
 			{
 				// The start value is the neutral element for the fold below: 1 for min and 0 for
 				// max. A state with no choices keeps it until the override further down.
-				unifProbsPrime.SetElement(state, minProp ? 1.0 : 0.0); // max or min
+				unifProbsPrime.SetElement(state, minProb ? 1.0 : 0.0); // max or min
 
 				uint stateBegin = sparse.GetStateBegin(state);
 				uint stateEnd = sparse.GetStateEnd(state);
@@ -141,7 +138,7 @@ namespace Modest.Executables.Prohver
 						tmp += succProb * unifProbs.GetElement(succState);
 					}
 
-					if (minProp)
+					if (minProb)
 					{
 						unifProbsPrime.SetElement(state, Math.Min(unifProbsPrime.GetElement(state), tmp));
 					}
@@ -238,13 +235,13 @@ namespace Modest.Executables.Prohver
 					{
 						uint stateBegin = sparse.GetStateBegin(state);
 						uint stateEnd = sparse.GetStateEnd(state);
-						for (uint choice1 = stateBegin; choice1 < stateEnd; choice1++)
+						for (uint choice = stateBegin; choice < stateEnd; choice++)
 						{
 							// Go though states to find out if we can reach the target states
-							if (stateHasScheduler.IsSet(choice1))
+							if (stateHasScheduler.IsSet(choice))
 							{
-								uint choiceBegin = sparse.GetChoiceBegin(choice1);
-								uint choiceEnd = sparse.GetChoiceEnd(choice1);
+								uint choiceBegin = sparse.GetChoiceBegin(choice);
+								uint choiceEnd = sparse.GetChoiceEnd(choice);
 								for (uint choiceEntry = choiceBegin; choiceEntry < choiceEnd; choiceEntry++)
 								{
 									uint succState = sparse.GetSuccState(choiceEntry);
@@ -252,7 +249,7 @@ namespace Modest.Executables.Prohver
 									{
 										s.SetBit(state, true);
 										progress = true;
-										scheduler.SetElement(state, choice1);
+										scheduler.SetElement(state, choice);
 										break;
 									}
 								}
