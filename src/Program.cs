@@ -25,7 +25,7 @@ namespace Modest.Executables.Prohver {
       // Registers this assembly's exported engine, so it can be found by its identifier.
       Components.Instance.LoadPlugin(typeof(Program).Assembly);
 
-      Program _in = new Program();
+      Program program = new Program();
       ProhverParams parameters = new ProhverParams();
 
       // declare parsers
@@ -48,7 +48,7 @@ namespace Modest.Executables.Prohver {
 
       try {
         // Only a missing component is caught here. Other exceptions propagate out of Main.
-        _in.Run(parameters);
+        program.Run(parameters);
 
       } catch (Modest.Modularity.MissingComponentException e) {
           Console.Error.WriteLine("Error: Could not load component, check your {0} installation.", Path.GetFileNameWithoutExtension(CommandLineHelper.ExecutableName));

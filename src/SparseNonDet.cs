@@ -115,9 +115,9 @@ namespace Modest.Executables.Prohver
             nonZeros.PushBack(rate);
         }
 
-        public void AddInit(uint init_)
+        public void AddInit(uint initialState)
         {
-            init.PushBack(init_);
+            init.PushBack(initialState);
         }
 
         /// <summary>
@@ -136,21 +136,21 @@ namespace Modest.Executables.Prohver
         }
 
 
-        public void ReserveRowsMem(uint __numStates)
+        public void ReserveRowsMem(uint numStates)
         {
             // Calling this again replaces the target bitset, so any target marks set earlier are
             // lost.
-            targetStates = new DynamicBitset(__numStates);
-            rows.Reserve(__numStates);
+            targetStates = new DynamicBitset(numStates);
+            rows.Reserve(numStates);
         }
-        public void ReserveChoicesMem(uint __numChoices)
+        public void ReserveChoicesMem(uint numChoices)
         {
-            choices.Reserve(__numChoices);
+            choices.Reserve(numChoices);
         }
-        public void ReserveColsMem(uint __numCols)
+        public void ReserveColsMem(uint numCols)
         {
-            cols.Reserve(__numCols);
-            nonZeros.Reserve(__numCols);
+            cols.Reserve(numCols);
+            nonZeros.Reserve(numCols);
         }
 
     }
