@@ -200,9 +200,9 @@ namespace Modest.Executables.Prohver.Phaver
                 // Position of the current label inside its distribution; it restarts at zero
                 // whenever the distribution id changes.
                 uint currPlace = 0;
-                uint distSize;
+                uint distId;
                 double prob;
-                uint idx = 0;
+                uint prevDistId = 0;
                 string label;
 
                 if (line.StartsWith("DISTRIBUTIONS"))
@@ -214,7 +214,7 @@ namespace Modest.Executables.Prohver.Phaver
                         string[] parts = line.Split(' ');
                         int thisIdx = 0;
                         label = parts[thisIdx++];
-                        distSize = UInt32.Parse(parts[thisIdx++]);
+                        distId = UInt32.Parse(parts[thisIdx++]);
                         prob = Double.Parse(parts[thisIdx++], System.Globalization.CultureInfo.InvariantCulture);
 
                         // Labels of one distribution must be consecutive. When the id changes, the
@@ -222,18 +222,18 @@ namespace Modest.Executables.Prohver.Phaver
                         // by order of appearance, not by the id value. Example: ids 0,0,1 give
                         // distrSizes {2,1}. A leading distribution with id 0 is correct, but any
                         // other first id pushes an extra 0 size first.
-                        if (idx != distSize)
+                        if (prevDistId != distId)
                         {
                             distrSizes.PushBack(currPlace);
                             currPlace = 0;
                         }
 
                         labeling.Add(label, label2Dist.Size);
-                        label2Dist.PushBack(distSize);
+                        label2Dist.PushBack(distId);
                         label2Prob.PushBack(prob);
                         label2Number.PushBack(currPlace);
 
-                        idx = distSize;
+                        prevDistId = distId;
                         currPlace++;
                         foundOne = true;
                     }
@@ -473,7 +473,7 @@ namespace Modest.Executables.Prohver.Phaver
                 {
                     if (choiceTargets.Size > 0)
                     {
-                        numCols += (uint)choiceTargets.Size;
+                        numCols += choiceTargets.Size;
                         numP2Choices++;
                     }
                 }
