@@ -703,7 +703,7 @@ namespace Modest.Executables.Prohver.Phaver
             return exp;
         }
 
-        private void WriteExpression(Expression exp,bool paranthesis=true)
+        private void WriteExpression(Expression exp,bool parenthesis=true)
         {
             if (exp is NumericValue)
             {
@@ -711,7 +711,7 @@ namespace Modest.Executables.Prohver.Phaver
             }
             else if (exp is BooleanAnd)
             {
-                WriteExpression(exp as BooleanAnd, paranthesis);
+                WriteExpression(exp as BooleanAnd, parenthesis);
             }
             else if (exp is BooleanNot)
             {
@@ -719,7 +719,7 @@ namespace Modest.Executables.Prohver.Phaver
             }
             else if (exp is BooleanOr)
             {
-                WriteExpression(exp as BooleanOr, paranthesis);
+                WriteExpression(exp as BooleanOr, parenthesis);
             }
             else if (exp is BooleanValue)
             {
@@ -739,15 +739,15 @@ namespace Modest.Executables.Prohver.Phaver
             }
             else if (exp is UnaryMinus)
             {
-                WriteExpression(exp as UnaryMinus, paranthesis);
+                WriteExpression(exp as UnaryMinus, parenthesis);
             }
             else if (exp is BinaryOperator)
             {
-                WriteExpression(exp as BinaryOperator, paranthesis);
+                WriteExpression(exp as BinaryOperator, parenthesis);
             }
             else if (exp is NamedExpression)
             {
-                WriteExpression((exp as NamedExpression).Expression, paranthesis);
+                WriteExpression((exp as NamedExpression).Expression, parenthesis);
             }
             else
             {
@@ -884,7 +884,6 @@ namespace Modest.Executables.Prohver.Phaver
 
         private void WriteExpression(Choice exp)
         {
-            var cond = exp.Condition;
             throw new NotImplementedException("Choice not Implemented");
         }
 
