@@ -306,9 +306,9 @@ namespace Modest.Executables.Prohver
 
 		/// <summary>
 		/// Transforms the model once per experiment, runs the PHAVer engine on each result and
-		/// groups the returned data sets by experiment. Returns null when the model is not an
-		/// NSHAModel is not the case but the experiment check fails, when the transformation fails,
-		/// or when no experiment produced a result.
+		/// groups the returned data sets by experiment. Throws when the model is not an NSHAModel.
+		/// Returns null when the experiment check fails, when the transformation fails, or when no
+		/// experiment produced a result.
 		/// </summary>
 		protected override IAnalysisResults Analyze(ProhverAnalysisParameters parameters, IModel model, IEnumerable<IExperiment> modelParameters, OperationState operationState, IErrorHandler errors)
 		{
@@ -332,8 +332,6 @@ namespace Modest.Executables.Prohver
 			// prepare the transformation graph for the transformation operation
 			// the nsta command line parsing depends on the exact ordering of the transformations!!!
 			Guid experimentsTransformationId = new Guid("EFA1EAC4-3C59-44EE-8C2B-AB072CFDB278");
-			// The engine's command-line parsing depends on this exact order: flattening first,
-			// then experiment expansion, then bool-to-int conversion, then the remaining steps.
 			TransformationGraph transformations = new TransformationGraph(
 				AutomatonComponents.CompositionFlatteningConversion,
 				experimentsTransformationId,
@@ -409,7 +407,7 @@ namespace Modest.Executables.Prohver
 				// UseIntervals is set to true in both cases.
 				if (rParameters == null)
 				{
-					sptaParamsTransParams(sptaParamsTransId).SetValue("Intervals", new Dictionary<string, Interval<double>[]>() as IDictionary<string, Interval<double>[]>);
+					sptaParamsTransParams(sptaParamsTransId).SetValue("Intervals", new Dictionary<string, Interval<double>[]>());
 				}
 				else
 				{
@@ -419,9 +417,9 @@ namespace Modest.Executables.Prohver
 								 where rParameters[parameterName].Value is Interval<double>[]
 								 select new { ParameterName = parameterName, Values = (Interval<double>[])rParameters[parameterName].Value }
 								 ;
-					Dictionary<string, Interval<double>[]> tmpDict = toDict.ToDictionary(a => a.ParameterName, a => a.Values) as Dictionary<string, Interval<double>[]>;
+					Dictionary<string, Interval<double>[]> tmpDict = toDict.ToDictionary(a => a.ParameterName, a => a.Values);
 
-					sptaParamsTransParams(sptaParamsTransId).SetValue("Intervals", tmpDict as IDictionary<string, Interval<double>[]>);
+					sptaParamsTransParams(sptaParamsTransId).SetValue("Intervals", tmpDict);
 				}
 				var tmpmodel = sptaParamsTrans.Execute(iterationModel, sptaParamsTransParams, analysisOperationStates[0], errors);
 				if (tmpmodel != null)

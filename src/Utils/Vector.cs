@@ -110,7 +110,7 @@ namespace Modest.Executables.Prohver.Utils
             T[] temp = new T[newSize];
             // Keeps at most the first newSize elements; extra positions are filled with val, which
             // for reference types is the same shared instance.
-            UInt32 currSize = (UInt32)((array != null) ? Math.Min(newSize, Size) : 0);
+            UInt32 currSize = (array != null) ? Math.Min(newSize, Size) : 0;
 
             for (int i = 0; i < currSize; i++)
             {
@@ -129,7 +129,7 @@ namespace Modest.Executables.Prohver.Utils
         public void Resize(UInt32 newSize)
         {
             T[] temp = new T[newSize];
-            UInt32 currSize = (UInt32)((array != null) ? Math.Min(newSize, Size) : 0);
+            UInt32 currSize = (array != null) ? Math.Min(newSize, Size) : 0;
 
             for (uint i = 0; i < currSize; i++)
             {
