@@ -19,8 +19,7 @@ namespace Modest.Executables.Prohver {
   public sealed class PhaverAnalysisEngine : AnalysisEngine<NSHAModel, PhaverAnalysisEngine.EngineParams, PhaverAnalysisEngine.AnalysisParams> {
 
     /// <summary>
-    /// This identifier also tags the errors the engine reports. The connection error repeats it as
-    /// a literal, so both must change together.
+    /// This identifier also tags the errors the engine reports.
     /// </summary>
     private readonly Guid id = new Guid("{973F034E-E73D-4C5A-9520-605712C2487D}");
 
@@ -62,12 +61,12 @@ namespace Modest.Executables.Prohver {
       var tdetector = new TimeBoundDetector();
       // The time bound is computed once for all properties. Each property later uses the first
       // entry of its own bound list.
-      var tb_all = tdetector.getTimeBound(model.Properties as IEnumerable<Property>, errors);
+      var tb_all = tdetector.getTimeBound(model.Properties, errors);
       
       /// analysis loop
-      var analysisCharts = operationState.Bind(modelParameters.Count());
+      var experimentStates = operationState.Bind(modelParameters.Count());
       // Holds one data set per experiment, in the order the experiments are given.
-      var linkedList = new LinkedList<IDataSet>();
+      var experimentDataSets = new LinkedList<IDataSet>();
       
       int i = 0;
       foreach (var exp in modelParameters) {
@@ -78,15 +77,14 @@ namespace Modest.Executables.Prohver {
         // The returned array is discarded. The call only walks the experiment's parameters.
         ExperimentToStrings(exp);
         
-        analysisCharts[i].Status = ("Analyzing with PHAVer" + (string.IsNullOrEmpty(descr) ? "..." : String.Format(" ({0})...", descr)));
+        experimentStates[i].Status = ("Analyzing with PHAVer" + (string.IsNullOrEmpty(descr) ? "..." : String.Format(" ({0})...", descr)));
 
         /// inner loop over properties
         var propertyDatasets = new LinkedList<IDataSet>();
-        foreach (var prop in model.Properties) {
-          var property = (Property)prop;
+        foreach (var property in model.Properties) {
           // Splits this experiment's progress 2/5/93 among transformation, transfer and value
           // iteration. Only steps 0 and 2 get a status here.
-          var steps = analysisCharts[i].Bind(2, 5, 93);
+          var steps = experimentStates[i].Bind(2, 5, 93);
           // Both temporary files are created fresh for each property and deleted after it.
           string inFile = Path.GetTempFileName();
           string outFile = Path.GetTempFileName();
@@ -143,18 +141,18 @@ namespace Modest.Executables.Prohver {
         } // iteration of model.Properties
 
         // An experiment whose properties all failed still adds a data set with an empty array.
-        linkedList.AddLast(new DataSet(exp, propertyDatasets.ToArray()));
-        analysisCharts[i].Progress = 1f;
-        analysisCharts[i].MarkCompleted();
+        experimentDataSets.AddLast(new DataSet(exp, propertyDatasets.ToArray()));
+        experimentStates[i].Progress = 1f;
+        experimentStates[i].MarkCompleted();
         i++;
       } // iteration of modelParameters
 
 			// This holds only when no experiments were given. A mid-run failure already returned
 			// null.
-			if (linkedList.Count == 0) {
+			if (experimentDataSets.Count == 0) {
 				return null;
 			} else {
-				return new AnalysisResults(model.OriginalDocument, new DataSet(linkedList.ToArray()));
+				return new AnalysisResults(model.OriginalDocument, new DataSet(experimentDataSets.ToArray()));
 			}
     } // Analyze
 
@@ -168,14 +166,14 @@ namespace Modest.Executables.Prohver {
     private Pair<TypedValue[], string[]> performValueIteration( NSHAModel model, AnalysisParams parameters, string graphFile, IErrorHandler errors) {
       /// parse input graph from phaver and create MDP
       SparseNonDet phaverMDP = Phaver.PAParser.Instance().Parse(graphFile);
-      var res = new MdpIterator(phaverMDP, parameters.Precision, false, false);
-      Utils.Vector<double> val = res.Iterate();
+      var iterator = new MdpIterator(phaverMDP, parameters.Precision, false, false);
+      Utils.Vector<double> val = iterator.Iterate();
       Utils.Vector<uint> inits = phaverMDP.GetInit();
 
       double prob = 0;
       for (uint i = 0; i < inits.Size; ++i) {
-        uint ss = inits.GetElement(i);
-        prob = Math.Max(prob, val.GetElement(ss));
+        uint state = inits.GetElement(i);
+        prob = Math.Max(prob, val.GetElement(state));
       }
       return Pair.Create(
         new TypedValue[] { 
@@ -205,7 +203,7 @@ namespace Modest.Executables.Prohver {
         stream = client.GetStream();
       }
       catch {
-        errors.Add(new Error("Connection error", "The connection to " + server + " on port " + port + " could not be established.", Severity.Error, model.AutomataNetwork.Location, new Guid("973F034E-E73D-4C5A-9520-605712C2487D")));
+        errors.Add(new Error("Connection error", "The connection to " + server + " on port " + port + " could not be established.", Severity.Error, model.AutomataNetwork.Location, id));
         return false;
       }
       
@@ -279,10 +277,10 @@ namespace Modest.Executables.Prohver {
 
     // convert Ex
     private Tuple<string, string>[] ExperimentToStrings(IExperiment experiment) {
-      LinkedList<Tuple<string, string>> _exps = new LinkedList<Tuple<string, string>>();
-      foreach (var vl in experiment.Parameters)
-        _exps.AddLast(Tuple.Create(vl, experiment[vl].Type.FormatValue(experiment[vl].Value)));
-      return _exps.ToArray();
+      LinkedList<Tuple<string, string>> strings = new LinkedList<Tuple<string, string>>();
+      foreach (var parameterName in experiment.Parameters)
+        strings.AddLast(Tuple.Create(parameterName, experiment[parameterName].Type.FormatValue(experiment[parameterName].Value)));
+      return strings.ToArray();
     }
 
     protected override IEnumerable<IExperimentParameter> GetExperimentParameters(AnalysisParams analysisParameters, NSHAModel model) {
